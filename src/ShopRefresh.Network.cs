@@ -106,4 +106,32 @@ public sealed partial class ShopRefresh {
         if (runner.IsServer) runner.SendReliableDataToPlayer(player, key, bytes);
         else runner.SendReliableDataToServer(key, bytes);
     }
+
+    private static bool Receive(NetworkEvents __instance, PlayerRef player, ArraySegment<byte> data) {
+        try {
+            // Only our own events object and 24-byte messages with Magic and current's shop id are
+            // ours; anything else goes on to the game.
+            if (!events || __instance != events || !current || data.Count != 24) return true;
+            var bytes = data.AsSpan();
+            if (BitConverter.ToInt32(bytes) != Magic || BitConverter.ToUInt32(bytes[4..]) != current.Object.Id.Raw) return true;
+            var kind = BitConverter.ToInt32(bytes[8..]);
+            var value = BitConverter.ToInt32(bytes[16..]);
+            if (current.HasStateAuthority) {
+                if (kind != Hello && kind != Ask) return false;
+                peers.Add(player.PlayerId);
+                if (kind == Hello) Send(player, State, Quote());
+                else Buy(current, value);
+            } else if (kind == State) {
+                remoteQuote = value;
+                revision = BitConverter.ToInt32(bytes[12..]);
+                totalSpent = BitConverter.ToInt32(bytes[20..]);
+                connected = true;
+                Tick();
+            }
+            return false;
+        } catch (Exception e) {
+            Warn(e);
+            return false;
+        }
+    }
 }
