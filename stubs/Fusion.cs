@@ -1,9 +1,6 @@
 /*
- * Stand-in for the game's network layer (Photon Fusion). One process hosts on a TCP port of
- * 127.0.0.1 and others join it; each joined process is a player in the host's ActivePlayers.
- * Reliable data goes host to player and client to host, and the host drops a client's data unless
- * ClientToServer is on. The host also keeps the clients' SaveManager money and restocks in step, as
- * the game would. Poll, called by the frame loop each frame, delivers what arrived on that thread.
+ * Stand-in for the network layer (Photon Fusion) over TCP on 127.0.0.1: reliable data and the host's
+ * SaveManager money and restocks reach the other side, delivered by Poll each frame.
  */
 using System;
 using System.Collections.Concurrent;
@@ -43,14 +40,11 @@ namespace Fusion {
     }
 
     public interface INetworkRunnerCallbacks {
-        void OnReliableDataReceived(NetworkRunner runner, PlayerRef player, ReliableKey key, ArraySegment<byte> data);
+        void Fusion_INetworkRunnerCallbacks_OnReliableDataReceived(NetworkRunner runner, PlayerRef player, ReliableKey key, ArraySegment<byte> data);
     }
 
     public class NetworkEvents : MonoBehaviour, INetworkRunnerCallbacks {
         public UnityEvent<NetworkRunner, PlayerRef, ReliableKey, ArraySegment<byte>> OnReliableData { get; set; }
-
-        void INetworkRunnerCallbacks.OnReliableDataReceived(NetworkRunner runner, PlayerRef player, ReliableKey key, ArraySegment<byte> data) =>
-            Fusion_INetworkRunnerCallbacks_OnReliableDataReceived(runner, player, key, data);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Fusion_INetworkRunnerCallbacks_OnReliableDataReceived(NetworkRunner runner, PlayerRef player, ReliableKey key, ArraySegment<byte> data) =>
@@ -68,8 +62,8 @@ namespace Fusion {
     }
 
     public class NetworkRunner : MonoBehaviour {
-        // A frame: kind, four ints, length and bytes. Join and Leave only pass from the socket threads to Poll.
-        private const byte Join = 0, Leave = 1, Welcome = 2, Save = 3, Data = 4;
+        // A frame: kind, four ints, length and bytes.
+        private const byte Join = 0, Welcome = 1, Save = 2, Data = 3;
         private sealed record Peer(TcpClient Tcp, PlayerRef Player) {
             public readonly BinaryWriter Out = new(Tcp.GetStream());
         }
@@ -84,7 +78,6 @@ namespace Fusion {
         public PlayerRef LocalPlayer { get; private set; }
         public Il2CppSystem.Collections.Generic.IEnumerable<PlayerRef> ActivePlayers => new(peers.Select(p => p.Player).Prepend(LocalPlayer).ToArray());
 
-        /// <summary>Hosts on the port as player 1, or joins the host there.</summary>
         public void StartGame(bool host, int port) {
             IsServer = host;
             IsRunning = true;
@@ -95,7 +88,7 @@ namespace Fusion {
                 new Thread(() => {
                     try {
                         for (var id = 2; ; id++) Listen(new(listener.AcceptTcpClient(), new(id)), true);
-                    } catch (SocketException) { }
+                    } catch (Exception) { }
                 }) { IsBackground = true }.Start();
             } else {
                 var tcp = new TcpClient();
@@ -111,7 +104,7 @@ namespace Fusion {
                 var r = new BinaryReader(peer.Tcp.GetStream());
                 try {
                     while (true) inbox.Enqueue((peer, r.ReadByte(), [r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32()], r.ReadBytes(r.ReadInt32())));
-                } catch (Exception) { inbox.Enqueue((peer, Leave, null, null)); }
+                } catch (Exception) { }
             }) { IsBackground = true }.Start();
         }
 
@@ -136,11 +129,10 @@ namespace Fusion {
                     peers.Add(m.From);
                     Write(m.From, Welcome, [m.From.Player.PlayerId, 0, 0, 0], []);
                     sent = default;
-                } else if (m.Kind == Leave) peers.Remove(m.From);
-                else if (m.Kind == Welcome) LocalPlayer = new(m.Ints[0]);
+                } else if (m.Kind == Welcome) LocalPlayer = new(m.Ints[0]);
                 else if (m.Kind == Save && save) (save.money, save.refreshes) = (m.Ints[0], m.Ints[1]);
                 else if (m.Kind == Data && (!IsServer || Config.Network.ReliableDataTransferModes.HasFlag(NetworkConfiguration.ReliableDataTransfers.ClientToServer))) {
-                    foreach (var c in callbacks.ToArray()) c.OnReliableDataReceived(this, m.From.Player, new(m.Ints[0], m.Ints[1], m.Ints[2], m.Ints[3]), m.Bytes);
+                    foreach (var c in callbacks.ToArray()) c.Fusion_INetworkRunnerCallbacks_OnReliableDataReceived(this, m.From.Player, new(m.Ints[0], m.Ints[1], m.Ints[2], m.Ints[3]), m.Bytes);
                 }
             }
         }

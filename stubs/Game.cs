@@ -14,7 +14,6 @@ public class PurchaseManager : NetworkBehaviour {
     public Button refreshBTN = new();
     public TextMeshProUGUI refreshesText = new();
     public GameObject eodBus = new("eodBus") { activeInHierarchy = false };
-    /// <summary>How many times the shop restocked, and when the running restock ends.</summary>
     public int restocks;
     private float restockEnds;
 
@@ -25,7 +24,6 @@ public class PurchaseManager : NetworkBehaviour {
         if (!refreshBTN.interactable && Time.unscaledTime >= restockEnds) refreshBTN.interactable = true;
     }
 
-    /// <summary>The restock button: with restocks left, restocks and counts one down.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TryRefresh() {
         var save = SaveManager.Instance;

@@ -1,7 +1,6 @@
 /*
- * Stand-in for the Unity engine as the IL2CPP interop layer shows it: objects that test false once
- * destroyed, game objects with components, events, a button, a text, and a Time that the host's frame
- * loop advances. Also the interop's object base, struct array and wrapped enumerators.
+ * Stand-in for the Unity engine and the IL2CPP interop types as the plug-in sees them; Time is
+ * advanced by the host's frame loop.
  */
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes;

@@ -1,8 +1,7 @@
 /*
- * Plays the game's and the mod loader's part for ShopRefresh: `host PORT CFG` or `join PORT CFG`
- * (127.0.0.1 only). It makes the shop's objects, loads the plug-in with its settings file and runs
- * about 60 frames a second, taking one command a line: click, money N, refreshes N, eod on|off,
- * computer on|off, set SECTION KEY VALUE, quit. It prints the shop's state whenever it changes.
+ * Plays the game's and the mod loader's part for ShopRefresh (`host|join PORT CFG`): makes the shop's
+ * objects, loads the plug-in and runs 60 frames a second, taking a command a line (see README) and
+ * printing the shop's state whenever it changes.
  */
 using System;
 using System.Collections.Concurrent;
@@ -49,9 +48,7 @@ while (true) {
                 case "quit":
                     plugin.Unload();
                     runner.Shutdown();
-                    Console.WriteLine("unloaded");
                     return;
-                default: Console.WriteLine("commands: click, money N, refreshes N, eod on|off, computer on|off, set SECTION KEY VALUE, quit"); break;
             }
         } catch (Exception e) { Console.WriteLine(e.Message); }
     }
