@@ -44,7 +44,7 @@ public sealed partial class ShopRefresh {
     }
 
     private static void Detach() {
-        if (runner && events && runner.IsRunning) {
+        if (runner && events is not null && runner.IsRunning) {
             runner.RemoveCallbacks(events.Cast<INetworkRunnerCallbacks>());
             if (changedMode) runner.Config.Network.ReliableDataTransferModes &= ~NetworkConfiguration.ReliableDataTransfers.ClientToServer;
         }

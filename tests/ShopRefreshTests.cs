@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -187,6 +188,8 @@ public sealed class ShopRefreshTests : IDisposable {
     [Fact]
     public void UnloadRemovesPatchesRegistrationAndTransfers() {
         Start();
+        UnityEngine.Object.Destroy(((NetworkEvents)typeof(ShopRefresh).GetField("events", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).gameObject);
+        Frame();
         var transfers = runner.Config.Network.ReliableDataTransferModes;
         plugin.Unload();
         Assert.Equal(NetworkConfiguration.ReliableDataTransfers.ClientToServer, transfers);
